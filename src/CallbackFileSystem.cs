@@ -584,6 +584,7 @@ namespace CallbackFS
                     mStorageDestroyedEvent = null;
                 }
             }
+            mADSwitchDelegates.Clear();
             // uint.MaxValue is the "no storage" marker that CheckActive, CheckInactive and
             // GetStoragePresent all test.
             mStorageID = uint.MaxValue;
@@ -601,6 +602,7 @@ namespace CallbackFS
         {
             if (NativeMethods.CbFsDeregisterCallback(mStorageID, ForceUnmount ? 1 : 0) == 0)
                 throw new ECBFSError(NativeMethods.GetLastError());
+            mADSwitchDelegates.Clear();
             GC.KeepAlive(this);
         }
 
