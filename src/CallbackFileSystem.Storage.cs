@@ -8,7 +8,7 @@ namespace CallbackFS
     {
         private const int MAX_PATH = 260;
         /// <summary>
-        /// What a callback returns to the driver for a handler exception that is not an ECBFSError.
+        /// What a callback returns to the driver for a handler exception that carries no Win32 code.
         /// </summary>
         private const uint ERROR_INTERNAL_ERROR = 1359u;
 
@@ -237,7 +237,8 @@ namespace CallbackFS
             }
             catch (ECBFSError error)
             {
-                return error.ErrorCode;
+                // An error without a native code still fails the request.
+                return error.ErrorCode != 0u ? error.ErrorCode : ERROR_INTERNAL_ERROR;
             }
             catch (Exception)
             {

@@ -179,6 +179,7 @@ namespace CallbackFS.Tests
             };
             cbfs.OnCloseFile = (s, name) => throw new ECBFSError(5u);
             cbfs.OnCleanupFile = (s, name) => throw new InvalidOperationException();
+            cbfs.OnFlushFile = (s, name) => throw new ECBFSError(ECBFSError.errStorageNotActive);
             uint id = Behind.Bind(cbfs);
             cbfs.MountMedia(0);
 
@@ -239,6 +240,8 @@ namespace CallbackFS.Tests
             CBFS_NAME_CALLBACK cleanup = Behind.Fn<CBFS_NAME_CALLBACK>(NativeMethods.Storages[id].Callbacks.CleanupFile);
             Assert.Equal(5u, NativeMethods.SendRequest(id, 7, 42, (vcb, cb) => close(vcb, null)));
             Assert.Equal(1359u, NativeMethods.SendRequest(id, 7, 42, (vcb, cb) => cleanup(vcb, null)));
+            CBFS_NAME_CALLBACK flush = Behind.Fn<CBFS_NAME_CALLBACK>(NativeMethods.Storages[id].Callbacks.FlushFile);
+            Assert.Equal(1359u, NativeMethods.SendRequest(id, 7, 42, (vcb, cb) => flush(vcb, null)));
         }
 
         [Fact]
