@@ -617,9 +617,7 @@ namespace CallbackFS
             IntPtr mountingPoint = Marshal.StringToHGlobalUni(MountingPoint);
             int result = NativeMethods.CbFsCreateSimpleSymLink(mStorageID, (char*)mountingPoint.ToPointer());
             uint error = NativeMethods.GetLastError();
-            // The unmanaged copy of the mounting point is freed only when the string is not empty.
-            if (string.Compare(MountingPoint, string.Empty) != 0)
-                Marshal.FreeHGlobal(mountingPoint);
+            Marshal.FreeHGlobal(mountingPoint);
             if (result == 0)
                 throw new ECBFSError(error);
             GC.KeepAlive(this);
