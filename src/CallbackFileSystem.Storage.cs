@@ -16,7 +16,7 @@ namespace CallbackFS
         {
             mStorageID = uint.MaxValue;
             mSectorSize = 512u;
-            mADSwitchDelegates = new List<Delegate>();
+            mCallbackDelegates = new List<Delegate>();
         }
 
         private void FreeResources()
@@ -215,11 +215,11 @@ namespace CallbackFS
         }
 
         /// <summary>
-        /// Keeps the callback in mADSwitchDelegates and gives the pointer the driver calls.
+        /// Keeps the callback in mCallbackDelegates and gives the pointer the driver calls.
         /// </summary>
         private IntPtr Callback(Delegate Callback)
         {
-            mADSwitchDelegates.Add(Callback);
+            mCallbackDelegates.Add(Callback);
             return Marshal.GetFunctionPointerForDelegate(Callback);
         }
 

@@ -166,7 +166,7 @@ namespace CallbackFS
         /// Holds delegates passed to native code, so the GC cannot collect them while the driver
         /// may still call them.
         /// </summary>
-        private List<Delegate> mADSwitchDelegates;
+        private List<Delegate> mCallbackDelegates;
         private void* mCbFsUserContext;
 
         private void SetOnIsDirectoryEmpty(CbFsIsDirectoryEmptyEvent Value)
@@ -584,7 +584,7 @@ namespace CallbackFS
                     mStorageDestroyedEvent = null;
                 }
             }
-            mADSwitchDelegates.Clear();
+            mCallbackDelegates.Clear();
             // uint.MaxValue is the "no storage" marker that CheckActive, CheckInactive and
             // GetStoragePresent all test.
             mStorageID = uint.MaxValue;
@@ -602,7 +602,7 @@ namespace CallbackFS
         {
             if (NativeMethods.CbFsDeregisterCallback(mStorageID, ForceUnmount ? 1 : 0) == 0)
                 throw new ECBFSError(NativeMethods.GetLastError());
-            mADSwitchDelegates.Clear();
+            mCallbackDelegates.Clear();
             GC.KeepAlive(this);
         }
 
