@@ -470,8 +470,8 @@ namespace CallbackFS
         {
             return Dispatch(Vcb, () =>
             {
-                if (mOnStorageDestroyed != null)
-                    mOnStorageDestroyed(this);
+                if (mOnStorageEjected != null)
+                    mOnStorageEjected(this);
             });
         }
 

@@ -151,7 +151,7 @@ namespace CallbackFS
         private CbFsGetFileSecurityEvent mOnGetFileSecurity;
         private CbFsGetFileNameByFileIdEvent mOnGetFileNameByFileId;
         private CbFsFlushFileEvent mOnFlushFile;
-        private CbFsStorageEjectedEvent mOnStorageDestroyed;
+        private CbFsStorageEjectedEvent mOnStorageEjected;
         private CbFsSetValidDataLengthEvent mOnSetValidDataLength;
         private CbFsEnumerateHardLinksEvent mOnEnumerateHardLinks;
         private CbFsCloseHardLinksEnumerationEvent mOnCloseHardLinksEnumeration;
@@ -355,7 +355,7 @@ namespace CallbackFS
         /// </summary>
         private void SetOnStorageEjected(CbFsStorageEjectedEvent Value)
         {
-            mOnStorageDestroyed = Value;
+            mOnStorageEjected = Value;
         }
 
         private void SetOnSetValidDataLength(CbFsSetValidDataLengthEvent Value)
@@ -1473,7 +1473,7 @@ namespace CallbackFS
 
         public CbFsStorageEjectedEvent OnStorageEjected
         {
-            get { return mOnStorageDestroyed; }
+            get { return mOnStorageEjected; }
             set { SetOnStorageEjected(value); }
         }
 
