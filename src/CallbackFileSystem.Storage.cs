@@ -70,7 +70,7 @@ namespace CallbackFS
         {
             CheckInactive();
             if (!mInitialized)
-                throw new ECBFSError("Initialize has not succeeded", 21u);
+                throw new ECBFSError("Initialize has not succeeded", NativeMethods.ERROR_NOT_READY);
             IntPtr licenseKey = Marshal.StringToHGlobalAnsi(mLicenseKey);
             Guid storageGuid = mStorageGuid;
             uint storageId;
@@ -253,9 +253,9 @@ namespace CallbackFS
         {
             if (Value == null)
                 Value = string.Empty;
-            // ERROR_INSUFFICIENT_BUFFER: the string and its terminating zero must fit.
+            // The string and its terminating zero must fit.
             if (Value.Length >= Length)
-                throw new ECBFSError(122u);
+                throw new ECBFSError(NativeMethods.ERROR_INSUFFICIENT_BUFFER);
             Value.AsSpan().CopyTo(new Span<char>(Buffer, Length));
             Buffer[Value.Length] = '\0';
         }

@@ -537,7 +537,7 @@ namespace CallbackFS
             // If the storage-destroyed event is already signalled, the storage is gone, so only
             // the event handle is closed and no unmount or destroy call is made. A zero timeout
             // makes the wait a poll, never a block.
-            if (mStorageDestroyedEvent != null && NativeMethods.WaitForSingleObject(mStorageDestroyedEvent, 0u) == 0u)
+            if (mStorageDestroyedEvent != null && NativeMethods.WaitForSingleObject(mStorageDestroyedEvent, 0u) == NativeMethods.WAIT_OBJECT_0)
             {
                 NativeMethods.CloseHandle(mStorageDestroyedEvent);
                 mStorageDestroyedEvent = null;
@@ -679,8 +679,8 @@ namespace CallbackFS
 
         public CbFsHandleInfo GetHandleInfo()
         {
-            // A null CCB with last error 5023 becomes an exception. Any other null result returns
-            // null and does not throw.
+            // A null CCB with last error ERROR_INVALID_STATE becomes an exception. Any other null
+            // result returns null and does not throw.
             CBFS_CCB* ccb = NativeMethods.CbFsGetCcb();
             if (ccb != null)
             {
@@ -689,8 +689,8 @@ namespace CallbackFS
                 GC.KeepAlive(this);
                 return handleInfo;
             }
-            if (NativeMethods.GetLastError() == 5023u)
-                throw new ECBFSError(5023u);
+            if (NativeMethods.GetLastError() == NativeMethods.ERROR_INVALID_STATE)
+                throw new ECBFSError(NativeMethods.ERROR_INVALID_STATE);
             GC.KeepAlive(this);
             return null;
         }
@@ -715,7 +715,7 @@ namespace CallbackFS
             // A name and an ID cannot be given together. A non-zero ID selects the by-ID path.
             // Otherwise the name is used, and it may be empty.
             if (string.Compare(ProcessName, string.Empty) != 0 && ProcessId != 0)
-                throw new ECBFSError(87u);
+                throw new ECBFSError(NativeMethods.ERROR_INVALID_PARAMETER);
 
             if (ProcessId != 0)
             {
@@ -739,7 +739,7 @@ namespace CallbackFS
             // Same rule as AddGrantedProcess: a non-empty name together with a non-zero ID is
             // rejected.
             if (string.Compare(ProcessName, string.Empty) != 0 && ProcessId != 0)
-                throw new ECBFSError(87u);
+                throw new ECBFSError(NativeMethods.ERROR_INVALID_PARAMETER);
 
             if (ProcessId != 0)
             {
@@ -762,7 +762,7 @@ namespace CallbackFS
         {
             // Removal follows the same rule: give either a process ID or a name, never both.
             if (string.Compare(ProcessName, string.Empty) != 0 && ProcessId != 0)
-                throw new ECBFSError(87u);
+                throw new ECBFSError(NativeMethods.ERROR_INVALID_PARAMETER);
 
             if (ProcessId != 0)
             {
@@ -785,7 +785,7 @@ namespace CallbackFS
         {
             // Removal follows the same rule: give either a process ID or a name, never both.
             if (string.Compare(ProcessName, string.Empty) != 0 && ProcessId != 0)
-                throw new ECBFSError(87u);
+                throw new ECBFSError(NativeMethods.ERROR_INVALID_PARAMETER);
 
             if (ProcessId != 0)
             {
@@ -1171,7 +1171,7 @@ namespace CallbackFS
                     else if (mFileCacheType == CbFsFileCacheType.fctUser)
                         cacheType = 2u;
                     else
-                        throw new ECBFSError(87u);
+                        throw new ECBFSError(NativeMethods.ERROR_INVALID_PARAMETER);
 
                     // mFileCacheSize goes along with the type, so set CacheSize before turning the
                     // cache on.
@@ -1197,7 +1197,7 @@ namespace CallbackFS
                     else if (value == CbFsFileCacheType.fctUser)
                         cacheType = 2u;
                     else
-                        throw new ECBFSError(87u);
+                        throw new ECBFSError(NativeMethods.ERROR_INVALID_PARAMETER);
 
                     if (NativeMethods.CbFsSetICacheType(mStorageID, cacheType, mFileCacheSize) == 0)
                         throw new ECBFSError(NativeMethods.GetLastError());
@@ -1273,7 +1273,7 @@ namespace CallbackFS
                 if (Active)
                     throw new ECBFSError(ECBFSError.errStorageIsActive, 5u);
                 if (value.Length > MAX_FILE_SYSTEM_NAME_LENGTH)
-                    throw new ECBFSError("String length exceeds max file system name", 87u);
+                    throw new ECBFSError("String length exceeds max file system name", NativeMethods.ERROR_INVALID_PARAMETER);
                 mFileSystemName = value;
             }
         }
