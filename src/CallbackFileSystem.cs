@@ -1240,7 +1240,7 @@ namespace CallbackFS
         }
 
         /// <summary>
-        /// Read-only here. mDiskQuotasSupported is not assigned anywhere in this part of the class.
+        /// Read-only. MountMedia sets it when both OnQueryQuotas and OnSetQuotas are assigned.
         /// </summary>
         public bool HandleDiskQuotas
         {
